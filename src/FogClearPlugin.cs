@@ -131,7 +131,7 @@ namespace FogClear
             // PatchAll with this type applies every attribute-marked patch method in this class.
             harmony.PatchAll(typeof(FogClearPlugin));
 
-            ModLog.LogInfo("FogClear 0.3.1 已加载，去雾状态: " + (active ? "开启" : "关闭"));
+            ModLog.LogInfo("FogClear 0.3.3 已加载，去雾状态: " + (active ? "开启" : "关闭"));
             ModLog.LogInfo("按 " + toggleKey.Value.ToString() +
                 " 切换去雾（cfg 中可改键）；切换时会把 farClip / 灯光 / 激活灯数写进日志，排查卡顿看这里");
             ModLog.LogInfo("视距扩展: " + (extendViewDistance.Value ? "开 farClip=" + farClipPlaneValue.Value.ToString() + "m" : "关") +
