@@ -48,7 +48,8 @@ public class FogClearPluginTests : IDisposable
     }
 
     private string CfgPath => Path.Combine(folder, "com.Garranex.fogclear.cfg");
-    private float LightDistance => (float)typeof(GraphicsManager).GetField("lightDistance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(graphics);
+    private static readonly FieldInfo LightDistanceField = typeof(GraphicsManager).GetField("lightDistance", BindingFlags.Instance | BindingFlags.NonPublic);
+    private float LightDistance => (float)LightDistanceField.GetValue(graphics);
 
     private void Start(string cfg = null)
     {
@@ -135,7 +136,7 @@ public class FogClearPluginTests : IDisposable
         Assert.Equal(1, UpdateInstantCalls);
 
         // 游戏写回自己的值：再次下发，但刷新在间隔内被节流。
-        typeof(GraphicsManager).GetField("lightDistance", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(graphics, 30f);
+        LightDistanceField.SetValue(graphics, 30f);
         Frame(2f);
         Assert.Equal(38f, LightDistance);
         Assert.Equal(1, UpdateInstantCalls);
