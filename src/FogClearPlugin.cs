@@ -641,7 +641,9 @@ namespace FogClear
         [HarmonyPostfix]
         static void GfxUpdatePostfix()
         {
-            // Only the light and shadow side is applied here, not fog or the cameras.
+            // Only the light and shadow side is applied here, not fog or the cameras, and only
+            // while active; the inactive path is reverted by ApplyCore.
+            if (!active) return;
             EnsureLightShadow();
         }
     }

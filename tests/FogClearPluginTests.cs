@@ -187,6 +187,9 @@ public class FogClearPluginTests : IDisposable
         Assert.Equal(30f, LightDistance);
         Assert.Equal(25f, QualitySettings.shadowDistance);
         Assert.Contains("Enabled = false", File.ReadAllText(CfgPath));
+        // 关闭后游戏的 GraphicsManager.Update 不再把灯光距离拉回 38。
+        Send(graphics, "Update");
+        Assert.Equal(30f, LightDistance);
 
         // 0.3 秒内的第二次按下不生效。
         Frame(1.2f);
