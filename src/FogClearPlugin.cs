@@ -73,6 +73,8 @@ namespace FogClear
         private static int writesThisSecond;
         private static float statsTimer;
         private static float lastLightRefreshTime = -100f;
+        // 节流挡下的刷新留到间隔过后再补发。
+        private static bool lightRefreshPending;
 
         // -------------------- 热键防抖 --------------------
         private float nextToggleTime;
@@ -229,6 +231,8 @@ namespace FogClear
                     LogSnapshot("关闭");
                 }
             }
+
+            if (lightRefreshPending) RequestLightRefresh();
 
             // 1 秒级的统计：用来区分"补丁被反复调用"还是"实际写入量大"。
             statsTimer += Time.unscaledDeltaTime;
@@ -461,7 +465,8 @@ namespace FogClear
             // For example, a configured 0.2 s is treated as 0.5 s. Unscaled time keeps the
             // throttle running while the game is paused.
             if (interval < 0.5f) interval = 0.5f;
-            if (Time.unscaledTime - lastLightRefreshTime < interval) return;
+            if (Time.unscaledTime - lastLightRefreshTime < interval) { lightRefreshPending = true; return; }
+            lightRefreshPending = false;
             lastLightRefreshTime = Time.unscaledTime;
 
             LightManager lm = LightManager.instance;
