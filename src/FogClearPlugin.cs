@@ -51,7 +51,7 @@ namespace FogClear
 
         // -------------------- 字段句柄 --------------------
         private static FieldInfo edMainCameraField;
-        private static FieldInfo slightMainCameraField;
+        private static FieldInfo spectateMainCameraField;
         private static FieldInfo lightDistanceField;
         private static bool fieldsResolved;
 
@@ -152,7 +152,7 @@ namespace FogClear
             try
             {
                 edMainCameraField = AccessTools.Field(typeof(EnvironmentDirector), "MainCamera");
-                slightMainCameraField = AccessTools.Field(typeof(SpectateCamera), "MainCamera");
+                spectateMainCameraField = AccessTools.Field(typeof(SpectateCamera), "MainCamera");
                 lightDistanceField = AccessTools.Field(typeof(GraphicsManager), "lightDistance");
             }
             catch (Exception ex)
@@ -260,8 +260,8 @@ namespace FogClear
         private static Camera GetSpectateCamera()
         {
             var sc = SpectateCamera.instance;
-            if (sc == null || slightMainCameraField == null) return null;
-            try { return slightMainCameraField.GetValue(sc) as Camera; }
+            if (sc == null || spectateMainCameraField == null) return null;
+            try { return spectateMainCameraField.GetValue(sc) as Camera; }
             catch { return null; }
         }
 
