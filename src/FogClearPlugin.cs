@@ -571,12 +571,12 @@ namespace FogClear
                 Camera main = GetMainCamera();
                 Camera spec = GetSpectateCamera();
                 // A value of -1 means LightManager is missing or its fields could not be read.
-                int active2 = -1, total = -1;
+                int activeLights = -1, total = -1;
                 LightManager lm = LightManager.instance;
                 if (lm != null)
                 {
                     Traverse t = Traverse.Create(lm);
-                    active2 = t.Field("activeLightsAmount").GetValue<int>();
+                    activeLights = t.Field("activeLightsAmount").GetValue<int>();
                     List<PropLight> list = t.Field("propLights").GetValue<List<PropLight>>();
                     if (list != null) total = list.Count;
                 }
@@ -587,7 +587,7 @@ namespace FogClear
                     " 观战=" + (spec != null ? spec.farClipPlane.ToString("F0") : "无") +
                     " | shadowDistance=" + QualitySettings.shadowDistance.ToString("F1") +
                     " pixelLightCount=" + QualitySettings.pixelLightCount +
-                    " | 灯 " + active2 + "/" + total +
+                    " | 灯 " + activeLights + "/" + total +
                     " | 近1秒 ApplyCore " + applyCallsThisSecond + " 次写入 " + writesThisSecond + " 次");
             }
             catch (Exception ex)
